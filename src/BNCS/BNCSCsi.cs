@@ -1433,9 +1433,9 @@ namespace GarlaTix.BNCS
             messageString.Append("GS ");
             messageString.Append(device.ToString(CultureInfo.InvariantCulture));
             messageString.Append(" ");
-            messageString.Append(gpi.ToString(CultureInfo.InvariantCulture));
-            messageString.Append(" ");
             messageString.Append(enabled ? "1" : "0");
+            messageString.Append(" ");
+            messageString.Append(gpi.ToString(CultureInfo.InvariantCulture));
             messageString.Append(" ");
             messageString.Append(this.WorkstationID.ToString(CultureInfo.InvariantCulture));
 

@@ -30,7 +30,7 @@ namespace GarlaTix.BNCS
         /// <summary>
         /// Timer used to repeat the connect message until the host responds
         /// </summary>
-        protected Timer ConnectTimer;
+        protected System.Threading.Timer ConnectTimer;
         /// <summary>
         /// The message RX window thread
         /// </summary>
@@ -592,7 +592,7 @@ namespace GarlaTix.BNCS
                         // Retries every 2000 ms, with the first retry 2000 ms after the initial
                         // send. With no reply, attempts 2, 3 and 4 go out at about 2 s, 4 s and 6
                         // s. Ticks run on a thread-pool thread.
-                        ConnectTimer = new Timer(new TimerCallback(ConnectTick), null,
+                        ConnectTimer = new System.Threading.Timer(new TimerCallback(ConnectTick), null,
                             TimeSpan.FromMilliseconds(2000.0), TimeSpan.FromMilliseconds(2000.0));
                     }
                 }

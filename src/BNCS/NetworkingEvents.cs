@@ -510,11 +510,11 @@ namespace GarlaTix.BNCS
                     return true;
                 case 'P':
                 case 'Q':
-                    // Example: a message starting "RQ" is a PollRange on a router, and "IP" is a
-                    // PollSingle on an infodriver. Any other first character returns false before
+                    // Example: a message starting "RQ" is a Query on a router, and "IP" is a
+                    // Poll on an infodriver. Any other first character returns false before
                     // the regex runs.
                     e.ClientRequest = (message[1] == 'P') ?
-                        HostedDriverDirective.PollSingle : HostedDriverDirective.PollRange;
+                        HostedDriverDirective.Poll : HostedDriverDirective.Query;
                     switch (message[0])
                     {
                         case 'I':

@@ -2,6 +2,7 @@ namespace GarlaTix.Logging
 {
     /// <summary>
     /// Backed by short; values ascend from 0 to 5 by increasing severity.
+    /// The aliases below share the value of the level they stand for.
     /// </summary>
     public enum LogDisplayEntrySeverity : short
     {
@@ -10,6 +11,11 @@ namespace GarlaTix.Logging
         OK = 2,
         WARNING = 3,
         ERROR = 4,
-        CRITICAL = 5
+        CRITICAL = 5,
+        IMPORTANT = INFORMATION,
+        SIGNIFICANT = INFORMATION,
+        SUCCESS = OK,
+        URGENT = ERROR,
+        FATAL = CRITICAL
     }
 }
