@@ -547,7 +547,7 @@ namespace GarlaTix.BNCS
             else if (DriverType == HostDriverType.Csi)
             {
                 OnConnectAttempt(new BncsConnectAttemptEventArgs(connectAttempt));
-                int wndhandle = NativeMethods.GetIDHandleFromDLL(DeviceNumber);
+                int wndhandle = NativeMethods.GetCSIHandleFromDLL();
                 if (wndhandle != -1) LogMessage($"Found window handle {wndhandle} via handleShare.dll", 6);
                 // CSI connect sends 0 in lParam instead of the device number.
                 NativeMethods.SendNotifyMessage(wndhandle, 49153, LocalHandle, 0);
