@@ -47,7 +47,7 @@ namespace GarlaTix.BNCS
     /// <summary>
     /// Blocks until the listener thread has tried to create its receive window.
     /// </summary>
-    internal BNCSGenericRouterDriver(string name, uint number, uint size = 4096)
+    public BNCSGenericRouterDriver(string name, uint number, uint size = 4096)
     {
       // set up class variables
       Name = name;

@@ -525,6 +525,7 @@ namespace GarlaTix.BNCS {
                                 NetworkStatus.MessagesRx++;
 
                                 try {
+                                    StoreRevertive(slot, tokens[1]);
                                     LogMessage("Infodriver has stored revertive '" + tokens[1] + "' for slot " + slot, 6);
                                 }
                                 catch (ArgumentOutOfRangeException e) {
