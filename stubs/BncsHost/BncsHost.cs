@@ -63,6 +63,7 @@ namespace BncsStandIn
         static readonly Regex revertive = new Regex(@"^(RR|IR|GR) (\d+) (\d+) (.*)$", RegexOptions.Singleline);
         static readonly Regex modify = new Regex(@"^RM (\d+) (\d+) (\d+) '(.*)' ", RegexOptions.Singleline);
         static readonly Regex infoWrite = new Regex(@"^IW (\d+) '(.*)' (\d+) (\d+)$", RegexOptions.Singleline);
+        static readonly int[] textCodes = { 2124, 2134, 2144, 2159, 2160, 2165, 2187, 2188, 2726 };
         static Dispatcher dispatcher;
         static BncsHost current;
 
@@ -141,7 +142,7 @@ namespace BncsStandIn
                         case 5: return IsDevice((uint)wParam, DeviceKind.Router) ? RouterHosts + wParam : 0;
                         case 6: return IsDevice((uint)wParam, DeviceKind.Info) ? InfoHosts + wParam : 0;
                     }
-                    bool hasText = call == 2 && new[] { 2124, 2134, 2144, 2159, 2160, 2165, 2187, 2188, 2726 }.Contains(msg);
+                    bool hasText = call == 2 && textCodes.Contains(msg);
                     var received = new Received { Handle = hWnd, Msg = msg, WParam = wParam, LParam = lParam, Text = hasText ? Marshal.PtrToStringAnsi(data) : null };
                     Received.Add(received);
                     return Handle(received, data, length);
