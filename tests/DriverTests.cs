@@ -96,6 +96,8 @@ namespace GarlaTix.Tests
             using (var id = new BNCSInfoDriver("id", 40, 16))
             {
                 BNCSHostedDriver hosted = csi.AddHostedDriver(HostedDriverType.Grd, 12, 16);
+                var modes = new List<HostDriverIFMode>();
+                hosted.IfModeChange += (s, e) => modes.Add(e.IfMode);
                 int AskHosted(int code) => host.Send(csi.LocalHandle, code, 0, 12);
                 Assert.Equal((0, 1), (AskHosted(2179), AskHosted(2181)));
                 hosted.CommsFailed = true;
@@ -105,6 +107,7 @@ namespace GarlaTix.Tests
                 hosted.CommsFailed = false;
                 Assert.Equal(1, AskHosted(2180));
                 Assert.Equal(HostDriverIFMode.TxRx, hosted.IfMode);
+                Assert.Equal(new[] { HostDriverIFMode.RxOnly, HostDriverIFMode.TxRx }, modes.ToArray());
 
                 id.Connect(false);
                 int Ask(int code) => host.Send(id.LocalHandle, code, 0, 40);

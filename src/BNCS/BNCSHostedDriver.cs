@@ -187,6 +187,7 @@ namespace GarlaTix.BNCS
       {
         LogMessage($"Changing IFMODE > {newMode}", 5, LogDisplayEntrySeverity.MUNDANE);
         IfMode = newMode;
+        OnIfModeChange(newMode);
       }
     }
 
