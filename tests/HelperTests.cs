@@ -19,6 +19,7 @@ namespace GarlaTix.Tests
             list.AddDeDupe(3u);
             Assert.Equal("1,2,3,7,8,10", list.Delimit(','));
             Assert.Equal("", new List<int>().Delimit(','));
+            Assert.Equal("", new List<string> { "" }.Delimit(';'));
             Assert.Equal(new[] { "1-3", "7-8", "10-10" }, list.Partition().Select(t => t.Item1 + "-" + t.Item2));
             Assert.Empty(new List<uint>().Partition());
             Assert.Equal(new[] { 2, 2, 2 }, list.Chunkify(2).Select(c => c.Length));

@@ -29,7 +29,7 @@ namespace GarlaTix.Extensions
             }
             string result = sb.ToString();
             // Drops the trailing delimiter that the loop appends after every item.
-            if (result.Length > 1)
+            if (result.Length > 0)
                 return result.Substring(0, result.Length - 1);
             else
                 return result;
