@@ -251,7 +251,7 @@ namespace BncsStandIn
                     {
                         Match m = revertive.Match(r.Text);
                         if (!m.Success) return 0;
-                        string value = m.Groups[1].Value == "IR" ? m.Groups[4].Value.Trim('\'') : m.Groups[4].Value;
+                        string value = m.Groups[1].Value == "IR" ? m.Groups[4].Value.Substring(1, m.Groups[4].Value.Length - 2) : m.Groups[4].Value;
                         Store(uint.Parse(m.Groups[2].Value), uint.Parse(m.Groups[3].Value), m.Groups[1].Value, value);
                         return 1;
                     }
