@@ -144,11 +144,12 @@ namespace GarlaTix.Tests
                 id.SendRevertive(1, "one");
                 id.SendRevertiveIfChanged(1, "one");
                 id.SendRevertiveIfChanged(2, "two");
+                id.SendRevertive(3, "local", false);
                 Assert.Equal(new[] { "IR 40 1 'one'", "IR 40 2 'two'" }, revertives.ToArray());
                 Assert.Equal(("one", "two"), (mirror.GetSlot(1), mirror.GetSlot(2)));
                 id.StoreRevertive(1, "stale");
                 Assert.True(id.Poll(1, 2) && id.Poll(1));
-                Assert.Equal(("one", 3u), (id.GetSlot(1), id.FindNextFreeSlot(1, 16)));
+                Assert.Equal(("one", 4u), (id.GetSlot(1), id.FindNextFreeSlot(1, 16)));
 
                 id.ChangeIfMode(HostDriverIFMode.RxOnly);
                 Assert.Equal(HostDriverIFMode.RxOnly, id.GetIfMode());

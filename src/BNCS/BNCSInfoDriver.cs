@@ -206,7 +206,7 @@ namespace GarlaTix.BNCS {
         /// </summary>
         /// <param name="slotNumber">Driver "slot" to store the message in</param>
         /// <param name="message">The string Id message to send</param>
-        /// <param name="updateNetwork">if false, the request is logged as a local-only update</param>
+        /// <param name="updateNetwork">if false, the message is only stored locally and not sent to the host</param>
         /// <exception cref="BncsNotConnectedException">Raised if the driver is not connected at the time of the request</exception>
         /// <exception cref="ArgumentOutOfRangeException">Raised if the slot number is out of range</exception>
         /// <exception cref = "BncsCommunicationException" > Raised if an error occurs within the the bncs native(win32) dll </exception>
@@ -226,7 +226,7 @@ namespace GarlaTix.BNCS {
                 string msg = "Storing '" + message + "' in '" + Name + "' slot " + slotNumber.ToString("0000", CultureInfo.InvariantCulture);
                 if (updateNetwork == false) msg += " (but not updating network!)";
                 LogMessage(msg, 5);
-                NetworkStatus.MessagesTx++;
+                if (updateNetwork) NetworkStatus.MessagesTx++;
                 // ANSI conversion means characters outside the system code page are not sent as
                 // written. The buffer must be freed, which the finally block does.
                 IntPtr msgPointer = Marshal.StringToHGlobalAnsi(message);
@@ -234,9 +234,6 @@ namespace GarlaTix.BNCS {
                     if (updateNetwork) {
                         // Length + 1 counts the terminating null that StringToHGlobalAnsi appends.
                         // Example: "ABC" is sent as 4 bytes.
-                        NativeMethods.BNCS32TxMessage(this.WindowHandle, 2726 /*IDREVIW*/, (int)slotNumber, msgPointer, 1 /*last piece*/, message.Length + 1);
-                    }
-                    else {
                         NativeMethods.BNCS32TxMessage(this.WindowHandle, 2726 /*IDREVIW*/, (int)slotNumber, msgPointer, 1 /*last piece*/, message.Length + 1);
                     }
                     // The local copy is updated only after the native send returns without
