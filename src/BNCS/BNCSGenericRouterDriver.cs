@@ -92,12 +92,17 @@ namespace GarlaTix.BNCS
       // given.
       if (destination > 0 && destination < DestCount)
       {
-        if (destStore.ContainsKey(destination))
+        // The listener thread stores revertives while callers read, so every use of the store
+        // takes its lock.
+        lock (destStore)
         {
-          destStore[destination] = source;
-        } else
-        {
-          destStore.Add(destination, source);
+          if (destStore.ContainsKey(destination))
+          {
+            destStore[destination] = source;
+          } else
+          {
+            destStore.Add(destination, source);
+          }
         }
 
         LogMessage($"stored new routing: {source.ToString("0000", CultureInfo.InvariantCulture)} -> {destination.ToString("0000", CultureInfo.InvariantCulture)}", 5, LogDisplayEntrySeverity.SIGNIFICANT);
@@ -117,12 +122,15 @@ namespace GarlaTix.BNCS
     {
       if (destination > 0 && destination < DestCount)
       {
-        if (destStore.ContainsKey(destination))
+        lock (destStore)
         {
-          return destStore[destination];
-        } else
-        {
-          return 0; // not found in our internal store
+          if (destStore.ContainsKey(destination))
+          {
+            return destStore[destination];
+          } else
+          {
+            return 0; // not found in our internal store
+          }
         }
       }
       else
@@ -142,11 +150,14 @@ namespace GarlaTix.BNCS
       // Linear scan of the store. The result is sorted ascending and is empty when no destination
       // carries this source.
       var destList = new List<uint>();
-      foreach (var item in destStore)
+      lock (destStore)
       {
-        if (item.Value == Source)
+        foreach (var item in destStore)
         {
-          destList.Add(item.Key);
+          if (item.Value == Source)
+          {
+            destList.Add(item.Key);
+          }
         }
       }
       destList.Sort();

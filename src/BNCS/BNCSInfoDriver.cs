@@ -184,15 +184,17 @@ namespace GarlaTix.BNCS {
             if (endIndex < 1 || endIndex > SlotCount) throw new ArgumentOutOfRangeException("endIndex", "EndIndex out of range");
 
             // Both ends are inclusive. Example: 10 to 12 checks slots 10, 11 and 12.
-            for (uint i = startIndex; i <= endIndex; i++) {
-                // A slot never stored counts as free, the same as one holding an empty or null
-                // string.
-                if (!slotStore.ContainsKey(i)) {
-                    return i;
-                }
-                else {
-                    if (string.IsNullOrEmpty(slotStore[i])) {
+            lock (slotStore) {
+                for (uint i = startIndex; i <= endIndex; i++) {
+                    // A slot never stored counts as free, the same as one holding an empty or null
+                    // string.
+                    if (!slotStore.ContainsKey(i)) {
                         return i;
+                    }
+                    else {
+                        if (string.IsNullOrEmpty(slotStore[i])) {
+                            return i;
+                        }
                     }
                 }
             }
@@ -354,8 +356,10 @@ namespace GarlaTix.BNCS {
         /// <returns>The string that was last retrieved from, or sent to, the host for that driver and slot</returns>
         public string GetSlot(uint slotNumber) {
             if ((slotNumber > 0) && (slotNumber <= SlotCount)) {
-                if (slotStore.ContainsKey(slotNumber)) {
-                    return slotStore[slotNumber];
+                lock (slotStore) {
+                    if (slotStore.ContainsKey(slotNumber)) {
+                        return slotStore[slotNumber];
+                    }
                 }
                 // An unknown slot reads as empty, the same as a slot holding an empty string.
                 return System.String.Empty;
@@ -377,11 +381,15 @@ namespace GarlaTix.BNCS {
             if ((slotNumber > 0) && (slotNumber <= SlotCount)) {
                 // Unlike SendRevertive, a null message is stored as given, without being turned
                 // into empty.
-                if (slotStore.ContainsKey(slotNumber)) {
-                    slotStore[slotNumber] = message;
-                }
-                else {
-                    slotStore.Add(slotNumber, message);
+                // The listener thread stores revertives while callers read and send, so every
+                // use of the store takes its lock.
+                lock (slotStore) {
+                    if (slotStore.ContainsKey(slotNumber)) {
+                        slotStore[slotNumber] = message;
+                    }
+                    else {
+                        slotStore.Add(slotNumber, message);
+                    }
                 }
             }
             else {
