@@ -32,6 +32,7 @@ namespace GarlaTix.Timer
         private MidnightTimerInterval interval;
         public MidnightTimer(string name, MidnightTimerInterval Interval, bool utcMode = false)
         {
+            Name = name;
             interval = Interval;
             useUtc = utcMode;
             logMsgGen.LogSubsection = name;

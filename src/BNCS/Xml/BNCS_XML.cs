@@ -1048,9 +1048,9 @@ namespace GarlaTix.BNCS.Xml
             BncsUI_XML_ControlSetting setting = LookupSetting(settingName);
             if (setting != null)
             {
-                // Splitting on every '=' returns only the text between the first and second '=',
-                // e.g. "template=a=b" yields "a".
-                string[] values = setting.Value.Split('=');
+                // Splits on the first '=' only, so the value keeps its own '=',
+                // e.g. "template=a=b" yields "a=b".
+                string[] values = setting.Value.Split(new[] { '=' }, 2);
                 if (values.Length >= 2)
                 {
                     return values[1];
