@@ -22,8 +22,8 @@ namespace GarlaTix.BNCS
     const int HOST_DRIVER_CLOSING = 2175;
     const int HOST_DRIVER_DEVDOWN = 2179;
     const int HOST_DRIVER_DEVUP = 2180;
-    const int HOST_DRIVER_DEVIDINUSE = 2181;
-    const int HOST_DRIVER_MASTERSLAVE = 2190;
+    const int HOST_DRIVER_MASTERSLAVE = 2181;
+    const int HOST_DRIVER_DEVIDINUSE = 2190;
     const int GRDREVSTOREANDUPDATE = 2736;
     const int GRDGETROUTING = 2737;
     const int GRDREQCROSSPOINT = 2738;
@@ -387,7 +387,7 @@ namespace GarlaTix.BNCS
             catch (Exception e)
             {
               LogMessage($"exception retrieving GRDUSERSTR message: {e.Message}", 5, LogDisplayEntrySeverity.WARNING);
-              break; ;
+              break;
             }
             // Save string buffer to public string object
             LogMessage($"GRDUSERSTR: {s}", 6, LogDisplayEntrySeverity.MUNDANE);
