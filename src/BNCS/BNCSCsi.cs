@@ -2042,7 +2042,7 @@ namespace GarlaTix.BNCS
             finally
             {
                 // The window handle is destroyed and LocalHandle is reset however the loop ends.
-                if (MessageListener != null) (MessageListener).DestroyHandle();
+                if (MessageListener != null) MessageListener.DestroyHandle();
                 MessageListener = null;
                 LocalHandle = 0;
             }

@@ -33,8 +33,7 @@ namespace GarlaTix.BNCS
     public event PropertyChangedEventHandler PropertyChanged;
     private void OnPropertyChanged(string name)
     {
-      var temp = PropertyChanged;
-      temp?.Invoke(this, new PropertyChangedEventArgs(name));
+      PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 
 

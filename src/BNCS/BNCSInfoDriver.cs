@@ -86,7 +86,7 @@ namespace GarlaTix.BNCS {
         /// <param name="name">Human readable name of the InfoDriver object</param>
         /// <param name="number">InfoDriver number from the BNCS matrix</param>
         /// <param name="size">Number of slot entries to store internally for this InfoDriver</param>
-        public BNCSInfoDriver(string name, uint number, uint size = 4096 /* 0x1000 */) {
+        public BNCSInfoDriver(string name, uint number, uint size = 4096) {
             Name = name;
             DeviceNumber = number;
             DriverType = HostDriverType.Id;

@@ -504,7 +504,7 @@ namespace GarlaTix.BNCS
                     if (!gpiMatch.Success) return false;
                     e.DriverNumber = Convert.ToUInt32(gpiMatch.Groups[2].ToString());
                     // Only the exact text "0" means false. Any other captured text is true.
-                    e.NewValue = (gpiMatch.Groups[3].ToString() == "0") ? false : true;
+                    e.NewValue = gpiMatch.Groups[3].ToString() != "0";
                     e.Index = Convert.ToUInt32(gpiMatch.Groups[4].ToString());
                     e.OriginatingWS = Convert.ToUInt32(gpiMatch.Groups[5].ToString());
                     return true;

@@ -18,13 +18,12 @@ namespace GarlaTix.Extensions
         /// Joins each item's ToString with the delimiter, e.g. {1,2,3} with ',' gives "1,2,3". An
         /// empty collection gives an empty string.
         /// </summary>
-        public static string Delimit<T>(this System.Collections.Generic.ICollection<T> members, char delimiter)
+        public static string Delimit<T>(this ICollection<T> members, char delimiter)
         {
-            System.Text.StringBuilder sb = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
             foreach (var item in members)
             {
-                object obj = (object)item;
-                sb.Append(obj.ToString());
+                sb.Append(item.ToString());
                 sb.Append(delimiter);
             }
             string result = sb.ToString();

@@ -424,7 +424,7 @@ namespace GarlaTix.BNCS.Xml
             // rather than null.
             get;
             set;
-        } = (new List<BNCSConfigInstance>());
+        } = new List<BNCSConfigInstance>();
     }
 
     // BNCS instances config xml
@@ -484,7 +484,7 @@ namespace GarlaTix.BNCS.Xml
         {
             get;
             set;
-        } = (new List<BNCSConfigInstanceGroup>());
+        } = new List<BNCSConfigInstanceGroup>();
     }
 
     // BNCS instance group SubSet configuration
@@ -535,7 +535,7 @@ namespace GarlaTix.BNCS.Xml
         {
             get;
             set;
-        } = (new HashSet<BNCSConfigDeviceTypeParam>());
+        } = new HashSet<BNCSConfigDeviceTypeParam>();
     }
 
     // Device type's parameter config
