@@ -2146,31 +2146,31 @@ namespace GarlaTix.BNCS
                 // BNCS_TXRXDEVCHANGE: Router/GPID tally update's information receipt
                 case 2163:
                     {
-                        BncsClientTxRxNetMsgEventArgs mgs = new BncsClientTxRxNetMsgEventArgs();
+                        BncsClientTxRxNetMsgEventArgs msg = new BncsClientTxRxNetMsgEventArgs();
 
-                        mgs.DriverNumber = (uint)m.WParam.ToInt32(); // WParam is dev number
-                        mgs.Workstation = (uint)m.LParam.ToInt32() >> 16; // LParam's hi-work is WS#
+                        msg.DriverNumber = (uint)m.WParam.ToInt32(); // WParam is dev number
+                        msg.Workstation = (uint)m.LParam.ToInt32() >> 16; // LParam's hi-work is WS#
                         // Only the two lowest bits of LParam's low word become the status; the
                         // high word is the workstation. Example: LParam 0x00050002 gives
                         // Workstation 5 and status value 2. Values outside TxRxNetMsgStatus map to
                         // Unknown.
-                        int tmpInt = (m.LParam.ToInt32() & 0xffff) & 0x3; // LParam's lower 16 bits with bitflag for xting
-                        if (Enum.IsDefined(typeof(TxRxNetMsgStatus), tmpInt) == true)
+                        int status = (m.LParam.ToInt32() & 0xffff) & 0x3; // LParam's lower 16 bits with bitflag for xting
+                        if (Enum.IsDefined(typeof(TxRxNetMsgStatus), status) == true)
                         {
-                            mgs.DeviceStatus = (TxRxNetMsgStatus)(tmpInt);
+                            msg.DeviceStatus = (TxRxNetMsgStatus)status;
                         }
                         else
                         {
-                            mgs.DeviceStatus = TxRxNetMsgStatus.Unknown;
+                            msg.DeviceStatus = TxRxNetMsgStatus.Unknown;
                         }
 
 
-                        string logMsg = "Dev=" + mgs.DriverNumber + " WS=" + mgs.Workstation + " Status=" + mgs.DeviceStatus.ToString();
+                        string logMsg = "Dev=" + msg.DriverNumber + " WS=" + msg.Workstation + " Status=" + msg.DeviceStatus.ToString();
                         LogMessage("NETTXRXSTATUS: " + logMsg, 6);
                         this.NetworkStatus.MessagesRx++;
 
                         // fire event
-                        OnClientTxRxNetMsg(mgs);
+                        OnClientTxRxNetMsg(msg);
 
                         break;
                     }
