@@ -256,17 +256,17 @@ namespace GarlaTix.BNCS.Xml
         /// </summary>
         public BNCSXmlConfigParameterSource()
         {
-                // Only a missing file and invalid XML are wrapped, with the cause kept. Other
-                // failures such as a missing folder or denied access propagate unchanged.
-                try
+            // Only a missing file and invalid XML are wrapped, with the cause kept. Other
+            // failures such as a missing folder or denied access propagate unchanged.
+            try
             {
                 this.instances = BNCSXmlTools.GetInstances();
             }
-                catch (FileNotFoundException ex)
+            catch (FileNotFoundException ex)
             {
                 throw new BncsXmlParseException("File instances.xml not found", ex);
             }
-                catch (InvalidOperationException ex)
+            catch (InvalidOperationException ex)
             {
                 throw new BncsXmlParseException("Invalid XML in instances.xml", ex);
             }
@@ -355,11 +355,11 @@ namespace GarlaTix.BNCS.Xml
                 // calls.
                 devicetypeConfig = BNCSXmlTools.GetDevicetype(deviceType);
             }
-                catch (FileNotFoundException ex)
+            catch (FileNotFoundException ex)
             {
-            throw new BncsXmlParseException("Device Type file '" + deviceType + "' not found", ex);
+                throw new BncsXmlParseException("Device Type file '" + deviceType + "' not found", ex);
             }
-                catch (InvalidOperationException ex)
+            catch (InvalidOperationException ex)
             {
                 throw new BncsXmlParseException("Invalid XML in device type for '" + deviceType + "'", ex);
             }
