@@ -20,7 +20,7 @@ namespace GarlaTix.BNCS {
 
         internal BNCSRxWindow(RxMessageDelegate receiveDelegate) {
             if (receiveDelegate == null) {
-                throw new ArgumentNullException("receiveDelegate", "gBNCSRxWindow::gBNCSRxWindow supplied with null delegate.");
+                throw new ArgumentNullException("receiveDelegate", "BNCSRxWindow::BNCSRxWindow supplied with null delegate.");
             }
 
             rxDelegate = receiveDelegate;
